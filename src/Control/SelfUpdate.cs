@@ -143,7 +143,7 @@ namespace DrariVex.Control
             catch (ArgumentException) { return true; }
         }
 
-        private static bool IsRelatedPath(string target, string candidate, string suffix)
+        internal static bool IsRelatedPath(string target, string candidate, string suffix)
         {
             string prefix = target + ".";
             if (!candidate.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ||
@@ -176,7 +176,7 @@ namespace DrariVex.Control
             }
         }
 
-        private static string Hash(string path)
+        internal static string Hash(string path)
         {
             using (FileStream stream = File.OpenRead(path))
             using (MD5 md5 = MD5.Create())

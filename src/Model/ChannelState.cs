@@ -1,0 +1,6 @@
+namespace DrariVex.Model
+{
+    public class ChannelState
+    {
+    }
+}
