@@ -32,7 +32,7 @@ public class OldVersionTests
     }
 
     [Fact]
-    public void CleanupHelperDeletesTheNamedHelperOnce_ItsProcessHasExited()
+    public void CleanupHelperDeletesOnlyTheNamedHelperOfAnExitedProcess()
     {
         string pid = StartTests.ExitedProcessId().ToString();
         string helper = Beside("." + Guid.NewGuid().ToString("N") + ".updater.exe");
