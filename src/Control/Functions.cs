@@ -102,7 +102,7 @@ namespace DrariVex.Control
             string patcherPath = Path.GetFullPath(Assembly.GetExecutingAssembly().Location);
             foreach (string file in Directory.GetFiles(Path.GetDirectoryName(patcherPath), Path.GetFileName(patcherPath) + ".*.updater.exe"))
             {
-                if (!SelfUpdate.IsRelatedPath(patcherPath, Path.GetFullPath(file), ".updater.exe")) continue;
+                if (!SelfUpdate.IsRelatedPath(patcherPath, file, ".updater.exe")) continue;
                 try { File.Delete(file); }
                 catch (IOException) { } catch (UnauthorizedAccessException) { }
             }
