@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Text;
 using DrariVex.Control;
@@ -43,5 +44,15 @@ public class PatchlistTests
         var list = new List<PatchItem> { new PatchItem { Filename = name, Filesize = size, Md5Hash = md5, Delete = delete } };
         if (accepted) Functions.ValidatePatchlist(list);
         else Assert.Throws<InvalidDataException>(() => Functions.ValidatePatchlist(list));
+    }
+
+    [Fact]
+    public void SplitListDividesThePatchlistEvenly()
+    {
+        var list = Enumerable.Range(0, 16).Select(i => new PatchItem { Filename = i + ".bin" }).ToList();
+        var split = new SplitList(list);
+        var parts = new[] { split.List1, split.List2, split.List3, split.List4, split.List5, split.List6, split.List7, split.List8 };
+        Assert.All(parts, part => Assert.Equal(2, part.Count));
+        Assert.Equal(list.OrderBy(item => item.Filename), parts.SelectMany(part => part).OrderBy(item => item.Filename));
     }
 }

@@ -38,31 +38,31 @@ namespace DrariVex.Model
             // order. Because the chain ends in else, every item lands in exactly one list.
             for (int i = 0; i < patchlist.Count; i++)
             {
-                if ((i % 8) > 0)
+                if ((i % 8) == 7)
                 {
                     this.List8.Add(patchlist[i]);
                 }
-                else if ((i % 7) > 0)
+                else if ((i % 8) == 6)
                 {
                     this.List7.Add(patchlist[i]);
                 }
-                else if ((i % 6) > 0)
+                else if ((i % 8) == 5)
                 {
                     this.List6.Add(patchlist[i]);
                 }
-                else if ((i % 5) > 0)
+                else if ((i % 8) == 4)
                 {
                     this.List5.Add(patchlist[i]);
                 }
-                else if ((i % 4) > 0)
+                else if ((i % 8) == 3)
                 {
                     this.List4.Add(patchlist[i]);
                 }
-                else if ((i % 3) > 0)
+                else if ((i % 8) == 2)
                 {
                     this.List3.Add(patchlist[i]);
                 }
-                else if ((i % 2) > 0)
+                else if ((i % 8) == 1)
                 {
                     this.List2.Add(patchlist[i]);
                 }
