@@ -28,8 +28,9 @@ internal class Program
 				}
 			}.Start();
 		}
-		catch
+		catch (Exception ex)
 		{
+			MessageBox.Show(Config.GetConfigFile() + " başlatılamadı.\n" + ex.Message, "Hata", MessageBoxButton.OK, MessageBoxImage.Hand);
 		}
 	}
 
@@ -105,8 +106,9 @@ internal class Program
 				Environment.Exit(0);
 			}
 		}
-		catch
+		catch (Exception ex)
 		{
+			MessageBox.Show(Config.GetStartFile() + " başlatılamadı.\n" + ex.Message, "Hata", MessageBoxButton.OK, MessageBoxImage.Hand);
 		}
 	}
 
