@@ -24,11 +24,12 @@ namespace DrariVex.Model
             "https://8.8.8.8/resolve?name={0}&type=A",
         };
         private static readonly object Sync = new object();
+        private sealed class HttpStatusException : IOException { public HttpStatusException(string message) : base(message) { } }
+        private static IPAddress preferred;
         /// <summary>
         /// Once a route failure is seen, this stays true for the rest of the process. Every later
         /// download then skips WebClient and goes straight to the direct connection.
         /// </summary>
-        private sealed class HttpStatusException : System.IO.IOException { public HttpStatusException(string message) : base(message) { } } private static System.Net.IPAddress preferred;
         private static bool directOnly;
 
         public static string DownloadString(string url)
