@@ -88,17 +88,16 @@ internal class Program
 		try
 		{
 			DateTime now = DateTime.Now;
-			string text = Config.getPrivateKey();
 			// The hourly token comes from local time. Day 7 at 09:xx appends "-7-9" after the
 			// year, unpadded and without the month, so the client must build the same string
 			// within the same hour.
-			string imgh = Functions.CreateMD5Hash(text + now.Year.ToString() + "-" + now.Day + "-" + now.Hour).ToLower();
+			string token = Functions.CreateMD5Hash(Config.getPrivateKey() + now.Year.ToString() + "-" + now.Day + "-" + now.Hour).ToLower();
 			new Process
 			{
 				StartInfo = 
 				{
 					FileName = Functions.GetCurrentFolder() + Config.GetStartFile(),
-					Arguments = imgh
+					Arguments = token
 				}
 			}.Start();
 			if (Config.isCLoseOnStart())
