@@ -29,7 +29,7 @@ namespace DrariVex.Control
                 Path.GetFullPath(Assembly.GetExecutingAssembly().Location);
             bool completedAllFiles = false;
             PatchItem selfUpdateItem = null;
-            string validatingFile = null, selfUpdateDownloadPath = null;
+            string validatingFile = null, pendingDownloadPath = null;
             MainWindow.BytesNeed = Functions.GetBytesNeed(MainWindow.Patchlist);
             MainWindow.FilesNeed = Functions.GetFilesNeed(MainWindow.Patchlist);
             MainWindow.BytesHave = 0;
@@ -55,13 +55,12 @@ namespace DrariVex.Control
                     if (isSelfUpdate)
                     {
                         if (selfUpdateItem != null) throw new InvalidDataException("Yama listesinde patcher birden fazla kez bulunuyor.");
-                        string replacementPath = patcherPath + "." + Guid.NewGuid().ToString("N") + ".new";
                         selfUpdateItem = patchItem;
-                        temporaryPath = replacementPath;
+                        temporaryPath = patcherPath + "." + Guid.NewGuid().ToString("N") + ".new";
                     }
                     Directory.CreateDirectory(Path.GetDirectoryName(downloadPath));
 
-                    selfUpdateDownloadPath = temporaryPath;
+                    pendingDownloadPath = temporaryPath;
                     validatingFile = patchItem.Filename;
 
                     Application.Current.Dispatcher.Invoke(new Action(() =>
@@ -97,12 +96,10 @@ namespace DrariVex.Control
                         }
                         else File.Move(temporaryPath, downloadPath);
                     }
-                    selfUpdateDownloadPath = null;
+                    pendingDownloadPath = null;
 
-                    {
-                        MainWindow.BytesHave += Functions.GetSize(patchItem);
-                        MainWindow.FilesHave += 1;
-                    }
+                    MainWindow.BytesHave += Functions.GetSize(patchItem);
+                    MainWindow.FilesHave += 1;
                 }
                 completedAllFiles = true;
 
@@ -143,9 +140,9 @@ namespace DrariVex.Control
             }
             finally
             {
-                if (selfUpdateDownloadPath != null && File.Exists(selfUpdateDownloadPath))
+                if (pendingDownloadPath != null && File.Exists(pendingDownloadPath))
                 {
-                    try { File.Delete(selfUpdateDownloadPath); }
+                    try { File.Delete(pendingDownloadPath); }
                     catch (IOException) { } catch (UnauthorizedAccessException) { }
                 }
                 if (finishClient || !completedAllFiles) MainWindow.InProgress = false;
