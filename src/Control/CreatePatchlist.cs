@@ -39,16 +39,16 @@ namespace DrariVex.Control
             {
                 string patchlist = PatchHttp.DownloadString(Config.GetPatchlist());
 
-                var buf = JsonConvert.DeserializeObject<List<PatchItem>>(patchlist);
-                if (buf == null)
+                var items = JsonConvert.DeserializeObject<List<PatchItem>>(patchlist);
+                if (items == null)
                     throw new InvalidDataException("Sunucunun güncelleme listesi boş veya geçersiz.");
-                Functions.ValidatePatchlist(buf);
+                Functions.ValidatePatchlist(items);
 
                 MainWindow.FilesHave = 0;
-                MainWindow.FilesNeed = buf.Count;
+                MainWindow.FilesNeed = items.Count;
                 string patcherPath = Path.GetFullPath(Assembly.GetExecutingAssembly().Location);
                 List<PatchItem> patcherItems =
-                    buf.Where(item => string.Equals(Functions.ResolvePatchPath(item.Filename),
+                    items.Where(item => string.Equals(Functions.ResolvePatchPath(item.Filename),
                         patcherPath, StringComparison.OrdinalIgnoreCase)).ToList();
                 if (patcherItems.Count > 1)
                     throw new InvalidDataException("Yama listesinde patcher birden fazla kez bulunuyor.");
@@ -64,7 +64,7 @@ namespace DrariVex.Control
                 }
 
                 MainWindow.FilesHave = patcherItems.Count;
-                MainWindow.FilesNeed = buf.Count;
+                MainWindow.FilesNeed = items.Count;
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
                     MainWindow.WPF.checkClientTitle.Text = "Dosyalar kontrol ediliyor...";
@@ -72,7 +72,7 @@ namespace DrariVex.Control
                     MainWindow.WPF.checkClientInfo.Visibility = Visibility.Visible;
                 }));
                 MainWindow.Patchlist = Functions.GetPatchlist(
-                    buf.Except(patcherItems).ToList()).GetAwaiter().GetResult();
+                    items.Except(patcherItems).ToList()).GetAwaiter().GetResult();
 
                 MainWindow.BytesHave = 0;
                 MainWindow.BytesNeed = 0;
